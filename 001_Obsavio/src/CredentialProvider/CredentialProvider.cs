@@ -16,7 +16,7 @@ namespace Obsavio.CredentialProvider
     [Guid("6ABA4AFD-A265-44D1-968A-BBC3CB2F27B9")]
     [ClassInterface(ClassInterfaceType.None)]
     [ProgId("Obsavio.CredentialProvider")]
-    public class CredentialProvider : ICredentialProvider, global::CredentialProvider.Interop.ICredentialProvider
+    public class CredentialProvider : ICredentialProvider
     {
         private _CREDENTIAL_PROVIDER_USAGE_SCENARIO usageScenario;
         private CredentialProviderTile credentialTile;

@@ -231,7 +231,7 @@ namespace Obsavio.CredentialProvider
         public int GetComboBoxValueAt(uint dwFieldId, uint dwItem, out string ppszItem)
         {
             Logger.LogMethodCall(dwFieldId, dwItem);
-            ppszItem = "shitfuck";
+            ppszItem = user.FullyQualifiedName;
             return 0;
         }
 

@@ -1,0 +1,7 @@
+namespace Obsavio.SystemInfo
+{
+    public interface ISystemInfo
+    {
+        TargetedWindowsVersion GetWindowsVersion();
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Obsavio.Utilities
+{
+    internal interface IDelayedAction
+    {
+        bool Schedule(TimeSpan delay);
+
+        void Cancel();
+    }
+}
