@@ -24,7 +24,7 @@ namespace Obsavio.CloudClient
                 // The file is read on each call, so a changed setting takes effect at once.
                 var file = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
                 var address = ConfigurationManager.OpenMappedExeConfiguration(file, ConfigurationUserLevel.None).AppSettings.Settings[AddressSetting]?.Value;
-                if (string.IsNullOrEmpty(address) || exception == null)
+                if (string.IsNullOrEmpty(address))
                     return;
                 using (var client = new WebClient())
                 {
